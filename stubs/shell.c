@@ -38,6 +38,8 @@ typedef struct {
 
 /* ---- UTF-8 and UTF-16 ---- */
 
+static size_t wlen(const WCHAR *w) { size_t n = 0; while (w[n]) n++; return n; }
+
 static WCHAR *to_utf16(const char *s)
 {
     size_t n = strlen(s), o = 0;
@@ -62,8 +64,7 @@ static WCHAR *to_utf16(const char *s)
 /* Only the extension is turned back into UTF-8, to be matched against the table. */
 static char *to_utf8(const WCHAR *w)
 {
-    size_t n = 0, o = 0;
-    while (w[n]) n++;
+    size_t n = wlen(w), o = 0;
     char *s = malloc(n * 3 + 1);
     for (size_t i = 0; i < n; i++) {
         uint32_t c = w[i];
@@ -74,8 +75,6 @@ static char *to_utf8(const WCHAR *w)
     s[o] = 0;
     return s;
 }
-
-static size_t wlen(const WCHAR *w) { size_t n = 0; while (w[n]) n++; return n; }
 
 /* ---- the association table ---- */
 
@@ -188,23 +187,21 @@ static void *handler_vtbl[] = {
 
 typedef struct { Object base; Entry *entries; int count, next; } Enumerator;
 
+/* Entries already handed out belong to their handlers. */
 static void EnumeratorDestroy(void *self)
 {
     Enumerator *e = self;
-    free_entries(e->entries, e->count);
+    for (int i = e->next; i < e->count; i++) free_entry(&e->entries[i]);
+    free(e->entries);
 }
 
 static HRESULT Next(Enumerator *self, uint32_t celt, Handler **out, uint32_t *fetched)
 {
     if (fetched) *fetched = 0;
     if (celt == 0 || self->next >= self->count) return S_FALSE;
-    Entry *src = &self->entries[self->next++];
     Handler *h = calloc(1, sizeof(Handler));
     h->base = (Object){handler_vtbl, 1, &IID_IAssocHandler, HandlerDestroy};
-    h->entry = *src;
-    h->entry.exe = strdup(src->exe);
-    h->entry.name = strdup(src->name);
-    h->entry.icon = strdup(src->icon);
+    h->entry = self->entries[self->next++];
     *out = h;
     if (fetched) *fetched = 1;
     return S_OK;
