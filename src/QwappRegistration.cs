@@ -21,9 +21,9 @@ namespace OpenWithHelper
         static bool SamePath(string a,string b)
         {
             if(String.IsNullOrEmpty(a)||String.IsNullOrEmpty(b))return false;
-            var ax=Path.GetFullPath(a).TrimEnd('\\');
-            var bx=Path.GetFullPath(b).TrimEnd('\\');
-            return String.Equals(ax,bx,StringComparison.OrdinalIgnoreCase);
+            var fullA=Path.GetFullPath(a).TrimEnd('\\');
+            var fullB=Path.GetFullPath(b).TrimEnd('\\');
+            return String.Equals(fullA,fullB,StringComparison.OrdinalIgnoreCase);
         }
         /// <summary>
         /// Writes a string value only when it is absent, checking before and after opening the key
