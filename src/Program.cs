@@ -31,7 +31,7 @@ namespace OpenWithHelper
             uint str,
             string association,
             string extra,
-            System.Text.StringBuilder output,
+            StringBuilder output,
             ref uint length
         );
 
@@ -130,13 +130,12 @@ namespace OpenWithHelper
                             if (!verifiedDefault && defaultAppIdentifier == null && handler.IsRecommended() == 0)
                                 defaultAppIdentifier = fullPath;
 
-                            string iconBase64 = GetIconBase64(handler, exePath);
                             handlers.Add(new AppInfo
                             {
                                 identifier = fullPath,
                                 name = displayName,
                                 path = fullPath,
-                                icon = iconBase64
+                                icon = GetIconBase64(handler, exePath)
                             });
                         }
                         catch
