@@ -23,7 +23,6 @@ typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
 #define E_INVALIDARG ((HRESULT)0x80070057)
 #define HRESULT_FILE_NOT_FOUND ((HRESULT)0x80070002)
 #define HRESULT_NO_ASSOCIATION ((HRESULT)0x80070483)
-#define ASSOC_FILTER_RECOMMENDED 1
 #define ASSOCSTR_EXECUTABLE 2
 
 static const GUID IID_IUnknown = {0x00000000, 0x0000, 0x0000, {0xC0, 0, 0, 0, 0, 0, 0, 0x46}};
@@ -216,15 +215,8 @@ HRESULT SHAssocEnumHandlers(const WCHAR *extension, int filter, Enumerator **out
     Entry *entries;
     *out = NULL;
     int count = load_entries(extension, &entries);
+    (void)filter; /* the program always lists every handler */
     if (count < 0) return HRESULT_FILE_NOT_FOUND;
-    if (filter == ASSOC_FILTER_RECOMMENDED) {
-        int kept = 0;
-        for (int i = 0; i < count; i++) {
-            if (entries[i].recommended) entries[kept++] = entries[i];
-            else free_entry(&entries[i]);
-        }
-        count = kept;
-    }
     Enumerator *e = calloc(1, sizeof(Enumerator));
     e->base = (Object){enumerator_vtbl, 1, &IID_IEnumAssocHandlers, EnumeratorDestroy};
     e->entries = entries;
